@@ -1,0 +1,299 @@
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Metadata;
+using Microsoft.Xrm.Client.Services;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
+using System;
+using System.Collections.Generic;
+
+namespace CRM2ORCH
+{
+    /// <summary>
+    /// Each call opens its own connection through Connection and returns results or an error as
+    /// text. Text is built by concatenation with no escaping, so a quote or angle bracket in a
+    /// value ends up raw in the output.
+    /// </summary>
+    public class Get
+    {
+        public OrganizationService service;
+        /// <summary>
+        /// getEntityByGuid does not reset this before appending, so a second call on the same
+        /// instance returns the earlier output followed by the new output. The other methods share
+        /// this field too.
+        /// </summary>
+        public string message = string.Empty;
+        //***********************************************
+        //# Get Entity by GUID
+        //***********************************************
+        public string getEntityByGuid(string entity, string objectGuid)
+        {
+            try
+            {
+                Connection c = new Connection();
+                service = c.setConnection();
+                // Throws a FormatException on a malformed ID, which the catch turns into the
+                // returned message.
+                Guid guid = new Guid(objectGuid);
+                List<string> attributesAndValues = new List<string>();
+                attributesAndValues.Add("<Entity name=\"" + entity + "\">");
+                // ColumnSet(true) asks for every column. The Attributes collection it returns
+                // holds only the fields that have values, so empty fields produce no Attribute
+                // element.
+                Entity account = service.Retrieve(entity, guid, new ColumnSet(true));
+                attributesAndValues.Add("<" + entity + " guid=\"" + guid + "\">");
+                foreach (KeyValuePair<string, Object> attribute in account.Attributes)
+                {
+                    string attributeName = attribute.Key;
+                    // A null attribute value would throw here and end the whole call with just the
+                    // exception message.
+                    string attributeValue = attribute.Value.ToString();
+                    string attributeValueType = attribute.Value.GetType().ToString();
+                    // For an option set, the raw value is the numeric option, so the code swaps in
+                    // the label from FormattedValues. If no entry matches, the ToString text
+                    // stays.
+                    if (attributeValueType.Equals("Microsoft.Xrm.Sdk.OptionSetValue"))
+                    {
+                        foreach (KeyValuePair<string, string> keyValue in account.FormattedValues)
+                        {
+                            if (keyValue.Key.Equals(attributeName))
+                            {
+                                attributeValue = keyValue.Value;
+                            }
+                        }
+                    }
+                    if (attributeValueType.Equals("Microsoft.Xrm.Sdk.EntityReference"))
+                    {
+                        // For a lookup, the value becomes the related record's Name and the type
+                        // becomes its entity logical name. Name can be null, which appends as an
+                        // empty string.
+                        attributeValue = (string)((EntityReference)account[attributeName]).Name;
+                        attributeValueType = (string)((EntityReference)account[attributeName]).LogicalName;
+                    }
+
+                    attributesAndValues.Add("<Attribute key=\"" + attributeName + "\" value=\"" + attributeValue + "\" type=\"" + attributeValueType + "\"></Attribute>");
+
+                }
+                attributesAndValues.Add("</" + entity + ">");
+                attributesAndValues.Add("</Entity>");
+                foreach (string str in attributesAndValues)
+                {
+                    message += str + Environment.NewLine;
+                }
+
+            }
+            catch (Exception ex)
+            {
+                // On failure, any partial XML is dropped and only the exception text is returned,
+                // so callers cannot tell an error from a result by its type.
+                message = ex.Message;
+            }
+            return message;
+        }
+        //***********************************************
+        //# Get All Attributes for an Entity
+        //***********************************************
+        public string getEntityAttributes(string entity)
+        {
+            // The buffer is cleared first, so output from a previous call on this instance is not
+            // repeated.
+            message = String.Empty;
+            try
+            {
+                Connection c = new Connection();
+                service = c.setConnection();
+                QueryExpression qe = new QueryExpression();
+                qe.EntityName = entity;
+                ConditionExpression conditionExpression = new ConditionExpression();
+
+                
+                RetrieveEntityRequest request = new RetrieveEntityRequest();
+                request.EntityFilters = EntityFilters.Attributes;
+                request.LogicalName = entity;
+                // Includes unpublished customizations, so the list can show fields not yet live.
+                request.RetrieveAsIfPublished = true;
+
+                RetrieveEntityResponse response = (RetrieveEntityResponse)service.Execute(request);
+                List<string> foundNotes = new List<string>();
+                List<string> formattedResults = new List<string>();
+                formattedResults.Add("<"+entity+">");
+                foreach (AttributeMetadata myEnity in response.EntityMetadata.Attributes)
+                {
+
+                    string logicalName = "";
+                    string type = "";
+                    string displayName = "";
+                    // Each field is read on its own, so one failing read marks only that field as
+                    // NotAvailable rather than losing the element. A null DisplayName or
+                    // UserLocalizedLabel lands here.
+                    try
+                    {
+                        logicalName = myEnity.LogicalName;
+                    }
+                    catch (Exception)
+                    {
+                        logicalName = "NotAvailable";
+                    }
+                    try
+                    {
+                        type = myEnity.AttributeType.ToString();
+                    }
+                    catch (Exception)
+                    {
+                        type = "NotAvailable";
+                    }
+                    try
+                    {
+                        displayName = myEnity.DisplayName.UserLocalizedLabel.Label;
+                    }
+                    catch (Exception)
+                    {
+                        displayName = "NotAvailable";
+                    }
+                    formattedResults.Add("<Attribute name=\"" + logicalName + "\" type=\"" + type + "\" label=\"" + displayName + "\"></Attribute>");
+                }
+                formattedResults.Add("</" + entity + ">");
+                foreach (string str in formattedResults)
+                {
+                    message += str + Environment.NewLine;
+                }
+
+            }
+            catch (Exception ex)
+            {
+                message = ex.Message;
+            }
+            return message;
+        }
+        //***********************************************
+        //# Get Entities
+        //***********************************************
+        public string getEntities(string entityName, string attributeName, string filter)
+        {
+            try
+            {
+                Connection c = new Connection();
+                service = c.setConnection();
+                string entity = entityName;
+                List<string> accountsAndProperties = new List<string>();
+                QueryExpression qe = new QueryExpression();
+                qe.EntityName = entity;
+                ConditionExpression conditionExpression = new ConditionExpression();
+                conditionExpression.AttributeName = attributeName;
+                conditionExpression.Operator = ConditionOperator.Equal;
+                conditionExpression.Values.Add(filter);
+                FilterExpression filterExpression = new FilterExpression();
+                filterExpression.FilterOperator = LogicalOperator.And;
+                filterExpression.Conditions.Add(conditionExpression);
+
+                // The filter is applied only when both the field name and the value are non-empty.
+                // Otherwise the query returns every record of the entity. A null argument throws
+                // instead.
+                if (!attributeName.Equals(""))
+                {
+                    if (!filter.Equals(""))
+                    {
+                        qe.Criteria = filterExpression;
+                    }
+                }
+
+
+                // RetrieveMultiple returns only the first page of results, and the query asks for
+                // no columns. That is why each record is fetched again below.
+                EntityCollection results = service.RetrieveMultiple(qe);
+                accountsAndProperties.Add("<Entity name=\"" + entityName + "\">");
+                for (int i = 0; i < results.Entities.Count; i++)
+                {
+                    Entity account = results[i];
+
+                    Guid guid = new Guid("" + account.Id);
+                    // One extra round trip per record, with all columns, reusing the same option
+                    // set and lookup formatting as getEntityByGuid.
+                    Entity myAccount = service.Retrieve(entity, guid, new ColumnSet(true));
+                    accountsAndProperties.Add("<" + entityName + " guid=\"" + guid + "\">");
+
+
+                    foreach (KeyValuePair<string, Object> attribute in myAccount.Attributes)
+                    {
+
+                        string attributeKey = attribute.Key;
+                        string attributeValue = attribute.Value.ToString();
+                        string attributeValueType = attribute.Value.GetType().ToString();
+
+                        if (attributeValueType.Equals("Microsoft.Xrm.Sdk.OptionSetValue"))
+                        {
+                            foreach (KeyValuePair<string, string> keyValue in myAccount.FormattedValues)
+                            {
+                                if (keyValue.Key.Equals(attributeKey))
+                                {
+                                    attributeValue = keyValue.Value;
+                                }
+                            }
+                        }
+
+                        if (attributeValueType.Equals("Microsoft.Xrm.Sdk.EntityReference"))
+                        {
+                            attributeValue = (string)((EntityReference)myAccount[attributeKey]).Name;
+                            attributeValueType = (string)((EntityReference)myAccount[attributeKey]).LogicalName;
+                        }
+
+                        accountsAndProperties.Add("<Attribute key=\"" + attributeKey + "\" value=\"" + attributeValue + "\" type=\"" + attributeValueType + "\"></Attribute>");
+
+                    }
+                    accountsAndProperties.Add("</" + entityName + ">");
+
+
+                }
+                accountsAndProperties.Add("</Entity>");
+                foreach (string str in accountsAndProperties)
+                {
+                    message += str + Environment.NewLine;
+                }
+
+            }
+            catch (Exception ex)
+            {
+                message = ex.Message;
+            }
+            return message;
+        }
+        //***********************************************
+        //# Get All Entities
+        //***********************************************
+        public string getAllEntities()
+        {
+            try
+            {
+                Connection c = new Connection();
+                service = c.setConnection();
+
+                RetrieveAllEntitiesRequest request = new RetrieveAllEntitiesRequest()
+                {
+                    EntityFilters = EntityFilters.Attributes,
+                    RetrieveAsIfPublished = true
+                };
+
+                RetrieveAllEntitiesResponse response = (RetrieveAllEntitiesResponse)service.Execute(request);
+                List<string> entitySummary = new List<string>();
+                List<string> sortedEntities = new List<string>();
+                sortedEntities.Add("<Entities>");
+                foreach (EntityMetadata entity in response.EntityMetadata)
+                {
+                    sortedEntities.Add("<Entity><LogicalName>" + entity.LogicalName + "</LogicalName><DisplayName>" + entity.DisplayName + "</DisplayName><ID>" + entity.MetadataId + "</ID></Entity>");
+                }
+                // Sorting is a plain string sort of whole lines, which in practice orders entities
+                // by logical name. It runs before the closing tag is added so that tag stays last.
+                sortedEntities.Sort();
+                sortedEntities.Add("</Entities>");
+                foreach (string str in sortedEntities)
+                {
+                    message += str + Environment.NewLine;
+                }
+            }
+            catch (Exception ex)
+            {
+                message = ex.Message;
+            }
+            return message;
+        }
+    }
+}
