@@ -53,7 +53,7 @@ namespace CRM2ORCH.Tests
         public void getAllEntitiesIsSortedWithTheClosingTagLast()
         {
             string message = new Get().getAllEntities();
-            Assert.StartsWith("<Entities>" + Environment.NewLine + "<Entity><LogicalName>account</LogicalName>", message);
+            Assert.StartsWith("<Entities>" + Environment.NewLine + "<Entity><LogicalName>account</LogicalName><DisplayName>Account</DisplayName>", message);
             Assert.EndsWith("<ID>10000000-0000-0000-0000-000000000001</ID></Entity>" + Environment.NewLine + "</Entities>" + Environment.NewLine, message);
         }
 

@@ -278,7 +278,16 @@ namespace CRM2ORCH
                 sortedEntities.Add("<Entities>");
                 foreach (EntityMetadata entity in response.EntityMetadata)
                 {
-                    sortedEntities.Add("<Entity><LogicalName>" + entity.LogicalName + "</LogicalName><DisplayName>" + entity.DisplayName + "</DisplayName><ID>" + entity.MetadataId + "</ID></Entity>");
+                    string displayName = "";
+                    try
+                    {
+                        displayName = entity.DisplayName.UserLocalizedLabel.Label;
+                    }
+                    catch (Exception)
+                    {
+                        displayName = "NotAvailable";
+                    }
+                    sortedEntities.Add("<Entity><LogicalName>" + entity.LogicalName + "</LogicalName><DisplayName>" + displayName + "</DisplayName><ID>" + entity.MetadataId + "</ID></Entity>");
                 }
                 // Sorting is a plain string sort of whole lines, which in practice orders entities
                 // by logical name. It runs before the closing tag is added so that tag stays last.
