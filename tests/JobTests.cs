@@ -67,6 +67,22 @@ namespace CRM2ORCH.Tests
             Assert.Contains("<Attribute key=\"primarycontactid\" value=\"Bob Smith\" type=\"contact\"></Attribute>", message);
         }
 
+        [Fact]
+        public void aSecondGetOnTheSameObjectReturnsOnlyItsOwnText()
+        {
+            Get get = new Get();
+            get.getEntityByGuid("account", contoso);
+            Assert.Equal(new Get().getEntityByGuid("account", fabrikam), get.getEntityByGuid("account", fabrikam));
+        }
+
+        [Fact]
+        public void aGoodUpdateAfterAFailedOneReturnsNoError()
+        {
+            Update update = new Update();
+            Assert.NotEqual("", update.updateEntityByGuid("account", fabrikam, "numberofemployees", "5"));
+            Assert.Equal("", update.updateEntityByGuid("account", fabrikam, "name", "Fabrikam Inc"));
+        }
+
         [Theory]
         [InlineData("getEntityByGuid", "account", "not-a-guid", "Guid")]
         [InlineData("getEntityByGuid", "nothing", contoso, "nothing")]

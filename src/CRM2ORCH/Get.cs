@@ -17,9 +17,8 @@ namespace CRM2ORCH
     {
         public OrganizationService service;
         /// <summary>
-        /// getEntityByGuid does not reset this before appending, so a second call on the same
-        /// instance returns the earlier output followed by the new output. The other methods share
-        /// this field too.
+        /// Each method clears this before appending, so a second call on the same instance returns
+        /// only its own output. The methods share this field.
         /// </summary>
         public string message = string.Empty;
         //***********************************************
@@ -27,6 +26,7 @@ namespace CRM2ORCH
         //***********************************************
         public string getEntityByGuid(string entity, string objectGuid)
         {
+            message = String.Empty;
             try
             {
                 Connection c = new Connection();
@@ -169,6 +169,7 @@ namespace CRM2ORCH
         //***********************************************
         public string getEntities(string entityName, string attributeName, string filter)
         {
+            message = String.Empty;
             try
             {
                 Connection c = new Connection();
@@ -261,6 +262,7 @@ namespace CRM2ORCH
         //***********************************************
         public string getAllEntities()
         {
+            message = String.Empty;
             try
             {
                 Connection c = new Connection();

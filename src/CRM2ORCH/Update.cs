@@ -19,6 +19,7 @@ namespace CRM2ORCH
         //***********************************************
         public string updateEntityByGuid(string entity, string objectGuid, string attributeName, string updateValueNameOrGuid)
         {
+            message = String.Empty;
             try
             {
                 Connection c = new Connection();
