@@ -1,6 +1,8 @@
 using CRM2ORCH;
 using System;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 namespace CRM2ORCH.Tests
@@ -81,6 +83,14 @@ namespace CRM2ORCH.Tests
             Update update = new Update();
             Assert.NotEqual("", update.updateEntityByGuid("account", fabrikam, "numberofemployees", "5"));
             Assert.Equal("", update.updateEntityByGuid("account", fabrikam, "name", "Fabrikam Inc"));
+        }
+
+        [Fact]
+        public void getEntityByGuidEscapesValuesForXml()
+        {
+            XDocument document = XDocument.Parse(new Get().getEntityByGuid("account", fabrikam));
+            XElement description = document.Descendants("Attribute").Single(a => a.Attribute("key").Value == "description");
+            Assert.Equal("Tools & parts, sizes <10 and \"XL\"", description.Attribute("value").Value);
         }
 
         [Theory]

@@ -5,13 +5,13 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using System;
 using System.Collections.Generic;
+using System.Security;
 
 namespace CRM2ORCH
 {
     /// <summary>
     /// Each call opens its own connection through Connection and returns results or an error as
-    /// text. Text is built by concatenation with no escaping, so a quote or angle bracket in a
-    /// value ends up raw in the output.
+    /// text. Text is built by concatenation, with each value and label escaped for XML.
     /// </summary>
     public class Get
     {
@@ -70,7 +70,7 @@ namespace CRM2ORCH
                         attributeValueType = (string)((EntityReference)account[attributeName]).LogicalName;
                     }
 
-                    attributesAndValues.Add("<Attribute key=\"" + attributeName + "\" value=\"" + attributeValue + "\" type=\"" + attributeValueType + "\"></Attribute>");
+                    attributesAndValues.Add("<Attribute key=\"" + attributeName + "\" value=\"" + SecurityElement.Escape(attributeValue) + "\" type=\"" + attributeValueType + "\"></Attribute>");
 
                 }
                 attributesAndValues.Add("</" + entity + ">");
@@ -149,7 +149,7 @@ namespace CRM2ORCH
                     {
                         displayName = "NotAvailable";
                     }
-                    formattedResults.Add("<Attribute name=\"" + logicalName + "\" type=\"" + type + "\" label=\"" + displayName + "\"></Attribute>");
+                    formattedResults.Add("<Attribute name=\"" + logicalName + "\" type=\"" + type + "\" label=\"" + SecurityElement.Escape(displayName) + "\"></Attribute>");
                 }
                 formattedResults.Add("</" + entity + ">");
                 foreach (string str in formattedResults)
@@ -237,7 +237,7 @@ namespace CRM2ORCH
                             attributeValueType = (string)((EntityReference)myAccount[attributeKey]).LogicalName;
                         }
 
-                        accountsAndProperties.Add("<Attribute key=\"" + attributeKey + "\" value=\"" + attributeValue + "\" type=\"" + attributeValueType + "\"></Attribute>");
+                        accountsAndProperties.Add("<Attribute key=\"" + attributeKey + "\" value=\"" + SecurityElement.Escape(attributeValue) + "\" type=\"" + attributeValueType + "\"></Attribute>");
 
                     }
                     accountsAndProperties.Add("</" + entityName + ">");
@@ -289,7 +289,7 @@ namespace CRM2ORCH
                     {
                         displayName = "NotAvailable";
                     }
-                    sortedEntities.Add("<Entity><LogicalName>" + entity.LogicalName + "</LogicalName><DisplayName>" + displayName + "</DisplayName><ID>" + entity.MetadataId + "</ID></Entity>");
+                    sortedEntities.Add("<Entity><LogicalName>" + entity.LogicalName + "</LogicalName><DisplayName>" + SecurityElement.Escape(displayName) + "</DisplayName><ID>" + entity.MetadataId + "</ID></Entity>");
                 }
                 // Sorting is a plain string sort of whole lines, which in practice orders entities
                 // by logical name. It runs before the closing tag is added so that tag stays last.
