@@ -60,13 +60,17 @@ namespace CRM2ORCH.Tests
         }
 
         [Fact]
-        public void updateEntityByGuidSetsTextAndLookupAttributes()
+        public void updateEntityByGuidSetsTextNumberOptionSetAndLookupAttributes()
         {
             Assert.Equal("", new Update().updateEntityByGuid("account", contoso, "name", "Contoso Ltd"));
             Assert.Equal("", new Update().updateEntityByGuid("account", contoso, "primarycontactid", bobSmith));
+            Assert.Equal("", new Update().updateEntityByGuid("account", contoso, "numberofemployees", "75"));
+            Assert.Equal("", new Update().updateEntityByGuid("account", contoso, "industrycode", "2"));
             string message = new Get().getEntityByGuid("account", contoso);
             Assert.Contains("<Attribute key=\"name\" value=\"Contoso Ltd\" type=\"System.String\"></Attribute>", message);
             Assert.Contains("<Attribute key=\"primarycontactid\" value=\"Bob Smith\" type=\"contact\"></Attribute>", message);
+            Assert.Contains("<Attribute key=\"numberofemployees\" value=\"75\" type=\"System.Int32\"></Attribute>", message);
+            Assert.Contains("<Attribute key=\"industrycode\" value=\"Consulting\" type=\"Microsoft.Xrm.Sdk.OptionSetValue\"></Attribute>", message);
         }
 
         [Fact]
@@ -81,7 +85,7 @@ namespace CRM2ORCH.Tests
         public void aGoodUpdateAfterAFailedOneReturnsNoError()
         {
             Update update = new Update();
-            Assert.NotEqual("", update.updateEntityByGuid("account", fabrikam, "numberofemployees", "5"));
+            Assert.NotEqual("", update.updateEntityByGuid("account", fabrikam, "primarycontactid", fabrikam));
             Assert.Equal("", update.updateEntityByGuid("account", fabrikam, "name", "Fabrikam Inc"));
         }
 
@@ -96,10 +100,10 @@ namespace CRM2ORCH.Tests
         [Theory]
         [InlineData("getEntityByGuid", "account", "not-a-guid", "Guid")]
         [InlineData("getEntityByGuid", "nothing", contoso, "nothing")]
-        [InlineData("updateEntityByGuid", "account", fabrikam, "numberofemployees")]
+        [InlineData("updateEntityByGuid", "account", fabrikam, "contact")]
         public void errorsComeBackAsTextWithoutXml(string method, string entity, string guid, string named)
         {
-            string message = method.Equals("getEntityByGuid") ? new Get().getEntityByGuid(entity, guid) : new Update().updateEntityByGuid(entity, guid, "numberofemployees", "5");
+            string message = method.Equals("getEntityByGuid") ? new Get().getEntityByGuid(entity, guid) : new Update().updateEntityByGuid(entity, guid, "primarycontactid", guid);
             Assert.Contains(named, message);
             Assert.DoesNotContain("<", message);
         }

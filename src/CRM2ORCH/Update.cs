@@ -26,9 +26,8 @@ namespace CRM2ORCH
                 service = c.setConnection();
                 Guid guid = new Guid(objectGuid);
                 Entity myEntity = service.Retrieve(entity, guid, new ColumnSet(true));
-                // The field must already have a value on the record. If it is missing, the indexer
-                // throws and the error comes back as the message.
-                string attrType = myEntity[attributeName].GetType().ToString();
+                // A field with no value on the record is taken as text.
+                string attrType = myEntity.Contains(attributeName) ? myEntity[attributeName].GetType().ToString() : "System.String";
                 if (attrType.Equals("Microsoft.Xrm.Sdk.EntityReference"))
                 {
                     string relLogicalName = (string)((EntityReference)myEntity[attributeName]).LogicalName;
@@ -39,11 +38,20 @@ namespace CRM2ORCH
                     Entity myRelEntity = service.Retrieve(relLogicalName, relGuid, new ColumnSet(true));
                     myEntity[attributeName] = myRelEntity.ToEntityReference();
                 }
+                else if (attrType.Equals("Microsoft.Xrm.Sdk.OptionSetValue"))
+                {
+                    // An option set takes the option's number.
+                    myEntity[attributeName] = new OptionSetValue(int.Parse(updateValueNameOrGuid));
+                }
+                else if (attrType.Equals("Microsoft.Xrm.Sdk.Money"))
+                {
+                    myEntity[attributeName] = new Money(decimal.Parse(updateValueNameOrGuid));
+                }
                 else
                 {
-                    // Any other field is written as a string, so the server rejects types such as
-                    // numbers, dates or option sets with a type error.
-                    myEntity[attributeName] = updateValueNameOrGuid;
+                    // Any other field takes the value in the type it already has, such as text, a
+                    // number or a date.
+                    myEntity[attributeName] = Convert.ChangeType(updateValueNameOrGuid, Type.GetType(attrType));
                 }
                 // Sends every retrieved column back, not only the changed one.
                 service.Update(myEntity);

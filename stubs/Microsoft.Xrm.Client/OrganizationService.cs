@@ -92,12 +92,17 @@ namespace Microsoft.Xrm.Client.Services
             XElement record = findRecord(entityElement, entity.Id);
             foreach (KeyValuePair<string, object> attribute in entity.Attributes)
             {
-                string type = entityElement.Elements("attribute").Single(a => a.Attribute("name").Value == attribute.Key).Attribute("type").Value;
+                XElement attributeElement = entityElement.Elements("attribute").Single(a => a.Attribute("name").Value == attribute.Key);
+                string type = attributeElement.Attribute("type").Value;
                 if (!valueTypes[type].IsInstanceOfType(attribute.Value))
                 {
                     throw new InvalidCastException("The value given for " + attribute.Key + " is not of its type, " + type + ".");
                 }
                 object value = attribute.Value is OptionSetValue ? ((OptionSetValue)attribute.Value).Value : attribute.Value is EntityReference ? ((EntityReference)attribute.Value).Id : attribute.Value;
+                if (type == "Picklist" && !attributeElement.Elements("option").Any(o => o.Attribute("value").Value == value.ToString()))
+                {
+                    throw new ArgumentException("The value " + value + " is not an option of " + attribute.Key + ".");
+                }
                 record.SetAttributeValue(attribute.Key, value);
             }
             organization.Save(path);
