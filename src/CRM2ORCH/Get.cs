@@ -198,9 +198,19 @@ namespace CRM2ORCH
                 }
 
 
-                // RetrieveMultiple returns only the first page of results, and the query asks for
-                // no columns. That is why each record is fetched again below.
+                // RetrieveMultiple returns one page of results at a time, so later pages are added
+                // while the server has more. The query asks for no columns. That is why each record
+                // is fetched again below.
+                qe.PageInfo.PageNumber = 1;
                 EntityCollection results = service.RetrieveMultiple(qe);
+                EntityCollection page = results;
+                while (page.MoreRecords)
+                {
+                    qe.PageInfo.PageNumber++;
+                    qe.PageInfo.PagingCookie = page.PagingCookie;
+                    page = service.RetrieveMultiple(qe);
+                    results.Entities.AddRange(page.Entities);
+                }
                 accountsAndProperties.Add("<Entity name=\"" + entityName + "\">");
                 for (int i = 0; i < results.Entities.Count; i++)
                 {
