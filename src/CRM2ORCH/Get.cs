@@ -101,11 +101,6 @@ namespace CRM2ORCH
             {
                 Connection c = new Connection();
                 service = c.setConnection();
-                QueryExpression qe = new QueryExpression();
-                qe.EntityName = entity;
-                ConditionExpression conditionExpression = new ConditionExpression();
-
-                
                 RetrieveEntityRequest request = new RetrieveEntityRequest();
                 request.EntityFilters = EntityFilters.Attributes;
                 request.LogicalName = entity;
@@ -113,7 +108,6 @@ namespace CRM2ORCH
                 request.RetrieveAsIfPublished = true;
 
                 RetrieveEntityResponse response = (RetrieveEntityResponse)service.Execute(request);
-                List<string> foundNotes = new List<string>();
                 List<string> formattedResults = new List<string>();
                 formattedResults.Add("<"+entity+">");
                 foreach (AttributeMetadata myEnity in response.EntityMetadata.Attributes)
@@ -285,7 +279,6 @@ namespace CRM2ORCH
                 };
 
                 RetrieveAllEntitiesResponse response = (RetrieveAllEntitiesResponse)service.Execute(request);
-                List<string> entitySummary = new List<string>();
                 List<string> sortedEntities = new List<string>();
                 sortedEntities.Add("<Entities>");
                 foreach (EntityMetadata entity in response.EntityMetadata)
