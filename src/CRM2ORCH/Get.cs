@@ -66,8 +66,8 @@ namespace CRM2ORCH
                         // For a lookup, the value becomes the related record's Name and the type
                         // becomes its entity logical name. Name can be null, which appends as an
                         // empty string.
-                        attributeValue = (string)((EntityReference)account[attributeName]).Name;
-                        attributeValueType = (string)((EntityReference)account[attributeName]).LogicalName;
+                        attributeValue = ((EntityReference)account[attributeName]).Name;
+                        attributeValueType = ((EntityReference)account[attributeName]).LogicalName;
                     }
 
                     attributesAndValues.Add("<Attribute key=\"" + attributeName + "\" value=\"" + SecurityElement.Escape(attributeValue) + "\" type=\"" + attributeValueType + "\"></Attribute>");
@@ -168,10 +168,9 @@ namespace CRM2ORCH
             {
                 Connection c = new Connection();
                 service = c.setConnection();
-                string entity = entityName;
                 List<string> accountsAndProperties = new List<string>();
                 QueryExpression qe = new QueryExpression();
-                qe.EntityName = entity;
+                qe.EntityName = entityName;
                 ConditionExpression conditionExpression = new ConditionExpression();
                 conditionExpression.AttributeName = attributeName;
                 conditionExpression.Operator = ConditionOperator.Equal;
@@ -210,10 +209,10 @@ namespace CRM2ORCH
                 {
                     Entity account = results[i];
 
-                    Guid guid = new Guid("" + account.Id);
+                    Guid guid = account.Id;
                     // One extra round trip per record, with all columns, reusing the same option
                     // set and lookup formatting as getEntityByGuid.
-                    Entity myAccount = service.Retrieve(entity, guid, new ColumnSet(true));
+                    Entity myAccount = service.Retrieve(entityName, guid, new ColumnSet(true));
                     accountsAndProperties.Add("<" + entityName + " guid=\"" + guid + "\">");
 
 
@@ -237,8 +236,8 @@ namespace CRM2ORCH
 
                         if (attributeValueType.Equals("Microsoft.Xrm.Sdk.EntityReference"))
                         {
-                            attributeValue = (string)((EntityReference)myAccount[attributeKey]).Name;
-                            attributeValueType = (string)((EntityReference)myAccount[attributeKey]).LogicalName;
+                            attributeValue = ((EntityReference)myAccount[attributeKey]).Name;
+                            attributeValueType = ((EntityReference)myAccount[attributeKey]).LogicalName;
                         }
 
                         accountsAndProperties.Add("<Attribute key=\"" + attributeKey + "\" value=\"" + SecurityElement.Escape(attributeValue) + "\" type=\"" + attributeValueType + "\"></Attribute>");

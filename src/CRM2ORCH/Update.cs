@@ -30,7 +30,7 @@ namespace CRM2ORCH
                 string attrType = myEntity.Contains(attributeName) ? myEntity[attributeName].GetType().ToString() : "System.String";
                 if (attrType.Equals("Microsoft.Xrm.Sdk.EntityReference"))
                 {
-                    string relLogicalName = (string)((EntityReference)myEntity[attributeName]).LogicalName;
+                    string relLogicalName = ((EntityReference)myEntity[attributeName]).LogicalName;
                     // For a lookup field, the new value must be the ID of a record of the same
                     // entity type the field already points to. Fetching it confirms that it exists
                     // before linking.
