@@ -110,7 +110,7 @@ namespace CRM2ORCH
                 RetrieveEntityResponse response = (RetrieveEntityResponse)service.Execute(request);
                 List<string> formattedResults = new List<string>();
                 formattedResults.Add("<"+entity+">");
-                foreach (AttributeMetadata myEnity in response.EntityMetadata.Attributes)
+                foreach (AttributeMetadata attributeMetadata in response.EntityMetadata.Attributes)
                 {
 
                     string logicalName = "";
@@ -121,7 +121,7 @@ namespace CRM2ORCH
                     // UserLocalizedLabel lands here.
                     try
                     {
-                        logicalName = myEnity.LogicalName;
+                        logicalName = attributeMetadata.LogicalName;
                     }
                     catch (Exception)
                     {
@@ -129,7 +129,7 @@ namespace CRM2ORCH
                     }
                     try
                     {
-                        type = myEnity.AttributeType.ToString();
+                        type = attributeMetadata.AttributeType.ToString();
                     }
                     catch (Exception)
                     {
@@ -137,7 +137,7 @@ namespace CRM2ORCH
                     }
                     try
                     {
-                        displayName = myEnity.DisplayName.UserLocalizedLabel.Label;
+                        displayName = attributeMetadata.DisplayName.UserLocalizedLabel.Label;
                     }
                     catch (Exception)
                     {
