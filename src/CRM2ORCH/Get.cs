@@ -39,9 +39,9 @@ namespace CRM2ORCH
                 // ColumnSet(true) asks for every column. The Attributes collection it returns
                 // holds only the fields that have values, so empty fields produce no Attribute
                 // element.
-                Entity account = service.Retrieve(entity, guid, new ColumnSet(true));
+                Entity record = service.Retrieve(entity, guid, new ColumnSet(true));
                 attributesAndValues.Add("<" + entity + " guid=\"" + guid + "\">");
-                foreach (KeyValuePair<string, Object> attribute in account.Attributes)
+                foreach (KeyValuePair<string, Object> attribute in record.Attributes)
                 {
                     string attributeName = attribute.Key;
                     // A null attribute value would throw here and end the whole call with just the
@@ -53,7 +53,7 @@ namespace CRM2ORCH
                     // stays.
                     if (attributeValueType.Equals("Microsoft.Xrm.Sdk.OptionSetValue"))
                     {
-                        foreach (KeyValuePair<string, string> keyValue in account.FormattedValues)
+                        foreach (KeyValuePair<string, string> keyValue in record.FormattedValues)
                         {
                             if (keyValue.Key.Equals(attributeName))
                             {
@@ -66,8 +66,8 @@ namespace CRM2ORCH
                         // For a lookup, the value becomes the related record's Name and the type
                         // becomes its entity logical name. Name can be null, which appends as an
                         // empty string.
-                        attributeValue = ((EntityReference)account[attributeName]).Name;
-                        attributeValueType = ((EntityReference)account[attributeName]).LogicalName;
+                        attributeValue = ((EntityReference)record[attributeName]).Name;
+                        attributeValueType = ((EntityReference)record[attributeName]).LogicalName;
                     }
 
                     attributesAndValues.Add("<Attribute key=\"" + attributeName + "\" value=\"" + SecurityElement.Escape(attributeValue) + "\" type=\"" + attributeValueType + "\"></Attribute>");
@@ -168,7 +168,7 @@ namespace CRM2ORCH
             {
                 Connection c = new Connection();
                 service = c.setConnection();
-                List<string> accountsAndProperties = new List<string>();
+                List<string> recordsAndProperties = new List<string>();
                 QueryExpression qe = new QueryExpression();
                 qe.EntityName = entityName;
                 ConditionExpression conditionExpression = new ConditionExpression();
@@ -204,19 +204,19 @@ namespace CRM2ORCH
                     page = service.RetrieveMultiple(qe);
                     results.Entities.AddRange(page.Entities);
                 }
-                accountsAndProperties.Add("<Entity name=\"" + entityName + "\">");
+                recordsAndProperties.Add("<Entity name=\"" + entityName + "\">");
                 for (int i = 0; i < results.Entities.Count; i++)
                 {
-                    Entity account = results[i];
+                    Entity result = results[i];
 
-                    Guid guid = account.Id;
+                    Guid guid = result.Id;
                     // One extra round trip per record, with all columns, reusing the same option
                     // set and lookup formatting as getEntityByGuid.
-                    Entity myAccount = service.Retrieve(entityName, guid, new ColumnSet(true));
-                    accountsAndProperties.Add("<" + entityName + " guid=\"" + guid + "\">");
+                    Entity record = service.Retrieve(entityName, guid, new ColumnSet(true));
+                    recordsAndProperties.Add("<" + entityName + " guid=\"" + guid + "\">");
 
 
-                    foreach (KeyValuePair<string, Object> attribute in myAccount.Attributes)
+                    foreach (KeyValuePair<string, Object> attribute in record.Attributes)
                     {
 
                         string attributeKey = attribute.Key;
@@ -225,7 +225,7 @@ namespace CRM2ORCH
 
                         if (attributeValueType.Equals("Microsoft.Xrm.Sdk.OptionSetValue"))
                         {
-                            foreach (KeyValuePair<string, string> keyValue in myAccount.FormattedValues)
+                            foreach (KeyValuePair<string, string> keyValue in record.FormattedValues)
                             {
                                 if (keyValue.Key.Equals(attributeKey))
                                 {
@@ -236,19 +236,19 @@ namespace CRM2ORCH
 
                         if (attributeValueType.Equals("Microsoft.Xrm.Sdk.EntityReference"))
                         {
-                            attributeValue = ((EntityReference)myAccount[attributeKey]).Name;
-                            attributeValueType = ((EntityReference)myAccount[attributeKey]).LogicalName;
+                            attributeValue = ((EntityReference)record[attributeKey]).Name;
+                            attributeValueType = ((EntityReference)record[attributeKey]).LogicalName;
                         }
 
-                        accountsAndProperties.Add("<Attribute key=\"" + attributeKey + "\" value=\"" + SecurityElement.Escape(attributeValue) + "\" type=\"" + attributeValueType + "\"></Attribute>");
+                        recordsAndProperties.Add("<Attribute key=\"" + attributeKey + "\" value=\"" + SecurityElement.Escape(attributeValue) + "\" type=\"" + attributeValueType + "\"></Attribute>");
 
                     }
-                    accountsAndProperties.Add("</" + entityName + ">");
+                    recordsAndProperties.Add("</" + entityName + ">");
 
 
                 }
-                accountsAndProperties.Add("</Entity>");
-                foreach (string str in accountsAndProperties)
+                recordsAndProperties.Add("</Entity>");
+                foreach (string str in recordsAndProperties)
                 {
                     message += str + Environment.NewLine;
                 }
